@@ -1,0 +1,7 @@
+namespace Agilent.SA.InstInterfaces
+{
+    public interface IPresentation
+    {
+        UiType CurrentPresentation { get; }
+    }
+}
