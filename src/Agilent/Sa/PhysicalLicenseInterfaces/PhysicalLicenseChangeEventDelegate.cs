@@ -1,0 +1,6 @@
+using Agilent.SA.LicenseCommonInterfaces;
+
+namespace Agilent.SA.PhysicalLicenseInterfaces
+{
+    public delegate void PhysicalLicenseChangeEventDelegate(PhysicalLicenseKey key, PhysicalLicenseChangedEventArgs args);
+}

@@ -1,0 +1,8 @@
+namespace Agilent.SA.PhysicalLicenseInterfaces
+{
+    /// <summary>The operating systems a physical license applies to.</summary>
+    public enum PhysicalLicenseOS
+    {
+        All
+    }
+}
