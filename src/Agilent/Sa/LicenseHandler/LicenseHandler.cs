@@ -1715,7 +1715,7 @@ namespace Agilent.SA.LicenseHandler
             public PhysLicCheckoutState CheckoutState { get; private set; }
 
             public bool IsValid { get { return _installedLicense == null || _installedLicense.IsValid; } }
-            public bool HasBeenValidated { get { return _installedLicense == null || _installedLicense.ValidationState != LicenseValidationEnum.Unchecked; } }
+            public bool HasBeenValidated { get { return _installedLicense == null || _installedLicense.ValidationState != InstalledLicenseValidationEnum.ValidityUnknown; } }
 
             private InstalledLicense _installedLicense = null;
 
@@ -2218,11 +2218,11 @@ namespace Agilent.SA.LicenseHandler
 
         private string CreateLicenseInfoLine(CustomerLicenseInfo licInfo)
         {
-            string encodedSignature = (licInfo.LicenseSource == LicenseSourceEnum.Alp)
+            string encodedSignature = (licInfo.LicenseSource == LicenseSourceEnum.ALP)
                                             ? RetrieveLicenseInfo(licInfo.Key)
                                             : licInfo.EnabledBy;
 
-            string checkoutText = (licInfo.CheckoutState == PhysLicCheckoutState.CheckIn)
+            string checkoutText = (licInfo.CheckoutState == PhysLicCheckoutState.CheckedIn)
                                     ? ", C/O Required"
                                     : string.Empty;
 
