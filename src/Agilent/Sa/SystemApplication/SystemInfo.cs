@@ -4,13 +4,11 @@ using System.Management;
 using System.Reflection;
 using Xsa.InstConfiguration;
 using Agilent.SA.PhysicalLicenseInterfaces;
-using Agilent.SA.InstConfilgurationModels;
 using System.Configuration;
 using Agilent.SA.SystemInternal;
 using System.Diagnostics;
 using Agilent.SA.Utils;
 using Keysight.SA.InstConfInterfaces;
-using Keysight.SA.SystemApplication;
 using Agilent.SA.InstInterfaces;
 using Keysight.SA.Ccl.Pal;
 
