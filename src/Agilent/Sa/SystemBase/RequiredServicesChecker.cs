@@ -80,7 +80,11 @@ namespace Agilent.Sa.SystemBase
 						{
 							using(ServiceController sc = new ServiceController(serviceName))
 							{
-								if (sc.Status == ServiceControllerStatus.Running)
+								// A service whose status cannot be read (not installed, or no service manager as under Mono) is not running.
+								bool running;
+								try { running = sc.Status == ServiceControllerStatus.Running; }
+								catch (Exception e) when (e is InvalidOperationException || e is NotImplementedException) { running = false; }
+								if (running)
 								{
 									requiredServicesIsReady[serviceName] = true;
 								}
