@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Net;
@@ -141,7 +142,9 @@ namespace Agilent.Sa.SystemBase
 			remotingProps["machineName"] = Environment.MachineName;
 			try
 			{
-				var channel = new TcpClientChannel(remotingProps, new BinaryClientFormatterSinkProvider(remotingProps, null));
+				// The formatter gets only its own properties: Mono rejects the channel's.
+				var formatterProps = new Hashtable { { "includeVersions", remotingProps["includeVersions"] } };
+				var channel = new TcpClientChannel(remotingProps, new BinaryClientFormatterSinkProvider(formatterProps, null));
 				ChannelServices.RegisterChannel(channel, false);
 		        var diagRuntimeData = InstrumentServiceProvider.GetService<IDiagRuntimeData>();
 				if (diagRuntimeData != null)
@@ -241,7 +244,9 @@ namespace Agilent.Sa.SystemBase
 
 			try
 			{
-				var serverProvider = new BinaryServerFormatterSinkProvider(channelProperties, null);
+				// The formatter gets only its own properties: Mono rejects the channel's.
+				var formatterProps = new Hashtable { { "typeFilterLevel", channelProperties["typeFilterLevel"] }, { "includeVersions", channelProperties["includeVersions"] } };
+				var serverProvider = new BinaryServerFormatterSinkProvider(formatterProps, null);
 				var channel = new TcpServerChannel(channelProperties, serverProvider);
 				ChannelServices.RegisterChannel(channel, false);
                 _registeredChannels.Add(channelProperties["bindTo"].ToString(), channelProperties["port"].ToString());
