@@ -8,9 +8,13 @@ namespace ConfigureApplications.Tests
 {
     public class RequiredServicesCheckerTests : IDisposable
     {
+        // The checker asks SystemInfo, which writes the System key.
+        private readonly Shipped.RegistryValues _system = new Shipped.RegistryValues("System", Shipped.SystemValues);
+
         public void Dispose()
         {
             Shipped.Load();
+            _system.Dispose();
         }
 
         [Fact]

@@ -11,6 +11,8 @@ namespace ConfigureApplications.Tests
     internal static class Shipped
     {
         public const string RegistryRoot = @"SOFTWARE\Agilent\xSA\";
+        /// <summary>The System key values that SystemInfo writes.</summary>
+        public static readonly string[] SystemValues = { "FirmwareVersion", "ProductName", "ModelName", "ModelDescription", "ManufacturingModel" };
 
         /// <summary>Loads the shipped configuration, or a test's variant of it, afresh.</summary>
         public static void Load(string configFile = null)

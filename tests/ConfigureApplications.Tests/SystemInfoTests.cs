@@ -8,8 +8,7 @@ namespace ConfigureApplications.Tests
 {
     public class SystemInfoTests : IDisposable
     {
-        private readonly Shipped.RegistryValues _system = new Shipped.RegistryValues("System",
-            "FirmwareVersion", "ProductName", "ModelName", "ModelDescription", "ManufacturingModel");
+        private readonly Shipped.RegistryValues _system = new Shipped.RegistryValues("System", Shipped.SystemValues);
 
         public SystemInfoTests()
         {
