@@ -58,6 +58,19 @@ namespace ConfigureApplications
 			}
 		}
 
+		// get the value of a setting as an integer; 0 when the key is missing or not a number
+		public int GetInt(string key)
+		{
+			int val;
+			return int.TryParse(this[key], out val) ? val : 0;
+		}
+
+		// get the value of a setting as a long; false when the key is missing or not a number
+		public bool TryGetLong(string key, out long val)
+		{
+			return long.TryParse(this[key], out val);
+		}
+
 		
 		// Methods for reading the settings.
 

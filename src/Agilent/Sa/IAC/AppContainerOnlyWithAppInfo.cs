@@ -8,20 +8,12 @@ using Keysight.SA.InstConfInterfaces;
 
 using System.Runtime.Remoting;
 using Agilent.Sa.SystemBase;
-using Agilent.SA.BaseInst;
 using Agilent.SA.InstInterfaces;
 using Agilent.SA.LicenseHandlerFactory;
 using Agilent.SA.LicenseHandlerInterfaces;
-using Agilent.SA.MeasMetadata;
 using Agilent.SA.SystemApplication;
 using Agilent.SA.SystemInternal;
 using Agilent.SA.Serialize;
-using Agilent.SA.SystemLicense;
-using Agilent.SA.PhysLicenseHandler;
-using Agilent.SA.Xsa.Resources.MessageCatalogInstLib;
-using Agilent.SA.SystemCacheAndState;
-using Keysight.SA.Ccl.Extensions;
-using Agilent.SA.SAEvents;
 using Agilent.Common.MemoryManager;
 
 namespace Agilent.SA.IAC

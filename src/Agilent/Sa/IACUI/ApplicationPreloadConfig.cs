@@ -42,6 +42,7 @@ namespace Agilent.SA.IACUI
 
             //InternalApps
             _installedAndLicensedInternalApps = GetLicensedInternalApps();
+            _installedInternalApps = GetInstalledInternalApps();
 
             //Get data from registry
             List<string> appsInRegistry;
@@ -432,6 +433,22 @@ namespace Agilent.SA.IACUI
             ReportMemoryStatus("Licensed Internal App", allInternalApps.Keys, TraceLevel.Info);
 
             return allInternalApps;
+        }
+
+        /// <summary>
+        /// Collects every installed built-in application, licensed or not, keyed as the licensed
+        /// ones are
+        /// </summary>
+        private Dictionary<string, IApplicationInfo> GetInstalledInternalApps()
+        {
+            var installedApps = new Dictionary<string, IApplicationInfo>();
+            foreach (IApplicationInfo ai in InstrumentServiceProvider.SafeGetService<IApplicationFinder>().InstalledApplications.Values)
+            {
+                string scpiName = !String.IsNullOrEmpty(ai.ScpiLongName) ? ai.ScpiLongName : ai.ScpiName;
+                if (ai.BuiltIn && !installedApps.ContainsKey(scpiName))
+                    installedApps.Add(scpiName, ai);
+            }
+            return installedApps;
         }
 
         /// <summary>

@@ -5,7 +5,6 @@ using Agilent.SA.InstInterfaces;
 using System.Collections;
 using System.Collections.Generic;
 using Agilent.SA.Application;
-using Keysight.SA.Utility.Win;
 using Agilent.SA.LicenseHandlerInterfaces;
 using Agilent.SA.LogicalLicenseInterfaces;
 using Agilent.SA.SystemApplication;
@@ -14,10 +13,7 @@ using Agilent.SA.Utils;
 using System.Diagnostics;
 using System.Runtime.Remoting;
 using Keysight.SA.InstConfInterfaces;
-using Keysight.Assy.FrameworkCore.Interfaces;
-using Keysight.Assy.FrameworkCore;
-using Keysight.SA.LicensingInterfaces;
-using Keysight.SA.Ccl.Extensions;
+using ConfigureApplications;
 using System.Linq;
 
 namespace Agilent.Sa.SystemBase
@@ -119,10 +115,10 @@ namespace Agilent.Sa.SystemBase
                 }
 
                 _app.Key = "";
-                // The codebase keeps its trailing backslash, for example
+                // The codebase keeps its trailing separator ('\\' or '/'), for example
                 // "C:\\Apps\\X\\X.exe.config" gives "C:\\Apps\\X\\"; a bare file name falls back
                 // to the current directory.
-                int last = config.LastIndexOf("\\");
+                int last = config.LastIndexOfAny(new[] { '\\', '/' });
                 if (last != -1)
                     _app.Codebase = config.Substring(0, (last + 1));
                 else
@@ -242,9 +238,9 @@ namespace Agilent.Sa.SystemBase
 								continue;
 
 							_app.Key = "";
-                            // Keeps the trailing backslash of the containing folder, which later
+                            // Keeps the trailing separator of the containing folder, which later
                             // serves as the logical license load path.
-                            _app.Codebase = configFiles[j].FullName.Substring(0, configFiles[j].FullName.LastIndexOf("\\") + 1);
+                            _app.Codebase = configFiles[j].FullName.Substring(0, configFiles[j].FullName.LastIndexOfAny(new[] { '\\', '/' }) + 1);
                             _app.BuiltIn = true;
                             _app.InstrumentControl = true;
                             _app.AssemblyName = _cfg["Assembly"];
