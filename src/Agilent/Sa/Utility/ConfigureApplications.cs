@@ -19,17 +19,11 @@ using Agilent.Sa.SystemBase;
 using Agilent.SA.InstInterfaces;
 using Agilent.SA.LicenseHandlerFactory;
 using Agilent.SA.LicenseHandlerInterfaces;
-using Agilent.SA.SAMeasUICommon;
 using Agilent.SA.Serialize;
 using Agilent.SA.SystemApplication;
 using Agilent.SA.SystemInternal;
 using Agilent.SA.Utils;
-using Agilent.SA.Xsa.Resources.MessageCatalogInstLib;
 using Agilent.SA.IAC;
-using Agilent.Sa.SystemLicense;
-using Agilent.SA.Instrument.Shared;
-using Agilent.SA.Module.Security.SecureStorage;
-using Agilent.SA.SystemCacheAndState;
 #endregion
 
 namespace Agilent.SA.Utility
@@ -150,7 +144,10 @@ namespace Agilent.SA.Utility
             // Unknown or malformed arguments exit without any message. Help exits later without
             // creating the container.
             if (!GetOption(args, out action, out details))
+            {
+                SingleApplication.ReleaseSingleInstance();
                 return;
+            }
 
             try
             {
@@ -161,6 +158,7 @@ namespace Agilent.SA.Utility
             catch (RequiredServicesMissingException e)
             {
                 MessageLogger.Instance.PublishException("ConfigureApplications.Main()", e);
+                SingleApplication.ReleaseSingleInstance();
                 return;
             }
 
@@ -189,6 +187,7 @@ namespace Agilent.SA.Utility
                     }
                     break;
                 case actionType.Help:
+                    ShowUsage();
                     break;
                 // Before the container is built, this branch switches the current process
                 // configuration to the first installed configuration of the product family taken
