@@ -130,7 +130,7 @@ namespace Agilent.SA.LicenseHandler
                         if (_previouslyValidatedLicenses.ContainsKey(Key))
                         {
                             _validationState = _previouslyValidatedLicenses[Key];
-                            if (DebugSwitch.TraceInfo)
+                            if (LicenseHandler.DebugSwitch.TraceInfo)
                             {
                                 debugMessage = string.Format("TryValidate('{0}', '{1}') ALP Disposed, using last known validation state => {2}", Feature, Version, _validationState);
                             }
@@ -138,7 +138,7 @@ namespace Agilent.SA.LicenseHandler
                         else
                         {
                             // Can't validate this license because ALP is disposed of, and we just don't know what it is
-                            if (DebugSwitch.TraceInfo)
+                            if (LicenseHandler.DebugSwitch.TraceInfo)
                             {
                                 debugMessage = string.Format("TryValidate('{0}', '{1}') ALP Disposed, unable to validate => {2}", Feature, Version, _validationState);
                             }
@@ -181,7 +181,7 @@ namespace Agilent.SA.LicenseHandler
                         {
                             _previouslyValidatedLicenses.Add(Key, _validationState);
                         }
-                        if (DebugSwitch.TraceInfo)
+                        if (LicenseHandler.DebugSwitch.TraceInfo)
                         {
                             debugMessage = string.Format("TryValidate('{0}', '{1}') => {2}", Feature, Version, _validationState);
                         }
@@ -218,7 +218,7 @@ namespace Agilent.SA.LicenseHandler
                 {
                     // Tracing happens after the lock is released, so slow trace listeners do not
                     // block other threads waiting on _stateLock.
-                    System.Diagnostics.Trace.WriteLine(debugMessage, DebugSwitch.DisplayName);
+                    System.Diagnostics.Trace.WriteLine(debugMessage, LicenseHandler.DebugSwitch.DisplayName);
                 }
             }
         }

@@ -90,7 +90,7 @@ namespace Agilent.SA.LicenseHandler
                     // Only print this message every 30 seconds so it's not so spammy
                     if ((DateTime.UtcNow - _lastNeedsRefreshWarning).TotalSeconds > 30.0)
                     {
-                        Trace.WriteLine(message, DebugSwitch.DisplayName);
+                        Trace.WriteLine(message, LicenseHandler.DebugSwitch.DisplayName);
                         _lastNeedsRefreshWarning = DateTime.UtcNow;
                     }
                     return false;
@@ -117,7 +117,7 @@ namespace Agilent.SA.LicenseHandler
 
         private void CacheInstalledLicenses()
         {
-            DiagTimer timer = DiagTimer.ConditionallyCreateTimer("Caching ALP Licenses", "", TraceLevel.Verbose);
+            LicenseHandler.DiagTimer timer = LicenseHandler.DiagTimer.ConditionallyCreateTimer("Caching ALP Licenses", "", TraceLevel.Verbose);
             try
             {
                 lock (_stateLock)
@@ -159,7 +159,7 @@ namespace Agilent.SA.LicenseHandler
 
                     if (alpLicensesInstalled != null)
                     {
-                        DiagTimer validationTimer = DiagTimer.ConditionallyCreateTimer("Validate installed licenses", "");
+                        LicenseHandler.DiagTimer validationTimer = LicenseHandler.DiagTimer.ConditionallyCreateTimer("Validate installed licenses", "");
                         foreach (AgilentLicense alpLicense in alpLicensesInstalled)
                         {
                             // Only licenses that pass LicenseIsValid enter the cache, so expired,
@@ -303,7 +303,7 @@ namespace Agilent.SA.LicenseHandler
                 fealist.Add(licenses[i]);
             }
 
-            if (DebugSwitch.TraceVerbose)
+            if (LicenseHandler.DebugSwitch.TraceVerbose)
             {
                 // This is currently the only list we have a nice sorted list of the actual keys to work with, 
                 // since _installedLicenseKeys is a direct match for the given list of installed licenses, which
@@ -331,7 +331,7 @@ namespace Agilent.SA.LicenseHandler
                     }
                     sb.Append(keys[i]);
                 }
-                Trace.WriteLine(sb, DebugSwitch.DisplayName);
+                Trace.WriteLine(sb, LicenseHandler.DebugSwitch.DisplayName);
             }
         }
 
@@ -384,9 +384,9 @@ namespace Agilent.SA.LicenseHandler
             // care about the leter.
             if (ausDate > _ausLatestDate)
             {
-                if (DebugSwitch.TraceVerbose)
+                if (LicenseHandler.DebugSwitch.TraceVerbose)
                 {
-                    Trace.WriteLine(string.Format("AUS date updated from {0} to {1}", _ausLatestDate.ToShortDateString(), ausDate.ToShortDateString()), DebugSwitch.DisplayName);
+                    Trace.WriteLine(string.Format("AUS date updated from {0} to {1}", _ausLatestDate.ToShortDateString(), ausDate.ToShortDateString()), LicenseHandler.DebugSwitch.DisplayName);
                 }
                 _ausLatestDate = ausDate;
             }

@@ -9,8 +9,6 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 
-using Keysight.Ccl.Api;
-using Keysight.Ccl.Licensing.Api;
 using Keysight.Ccl.Licensing.Api.Full;
 
 using Agilent.Sa.SystemBase;
@@ -21,6 +19,7 @@ using Agilent.SA.LogicalLicenseInterfaces;
 using Agilent.SA.PhysicalLicenseInterfaces;
 using Agilent.SA.PhysicalLicenses;
 using Agilent.SA.SystemInternal;
+using Agilent.SA.Utils;
 
 using Xsa.InstConfiguration;
 using Xsa.SystemConfig;

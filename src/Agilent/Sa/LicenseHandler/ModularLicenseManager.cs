@@ -5,7 +5,6 @@ using System.Text;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Permissions;
-using Agilent.Licenses;
 using Agilent.ModularInstruments.TRxModule.Security.SecureStorage;
 using Agilent.Sa.Module.Security;
 

@@ -8,18 +8,13 @@ using System.Linq;
 using System.Security;
 using System.Security.Permissions;
 using System.Text;
-using Agilent.Sa.Gpu;
 using Agilent.Sa.Module.Security;
-using Agilent.SA.Ccl.Extensions;
 using Agilent.SA.InstInterfaces;
 using Agilent.SA.LicenseCommonInterfaces;
 using Agilent.SA.LicenseHandlerInterfaces;
 using Agilent.Sa.SystemBase;
-using Agilent.SA.SystemConfig;
-using Agilent.SA.SystemConfig.FactoryConfiguration;
 using Keysight.SA.InstConfInterfaces;
 using Xsa.SystemConfig;
-using Xsa.SystemConfig.SystemConfiguration;
 using Agilent.ModularInstruments.TRxModule.Security.SecureStorage;
 
 #endregion

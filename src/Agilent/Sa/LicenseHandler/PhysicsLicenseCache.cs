@@ -126,7 +126,7 @@ namespace Agilent.SA.LicenseHandler
                 return;
 
 
-            DiagTimer diag = DiagTimer.ConditionallyCreateTimer("Caching Physics Licenses", "", TraceLevel.Verbose, false);
+            LicenseHandler.DiagTimer diag = LicenseHandler.DiagTimer.ConditionallyCreateTimer("Caching Physics Licenses", "", TraceLevel.Verbose, false);
             try
             {
                 // With no physics layer, or with MeasApp physics, the options are marked loaded

@@ -61,7 +61,7 @@ namespace Agilent.SA.LicenseHandler
             if (ShuttingDown)
                 return;
             string license = string.IsNullOrEmpty(LicenseId) ? "<unknown>" : LicenseId;
-            DiagTimer diagTimer = DiagTimer.ConditionallyCreateTimer(string.Format("License Action #{0}: {1}", _id, ActionType), string.Format("Lic={0}", license), TraceLevel.Info, false);
+            LicenseHandler.DiagTimer diagTimer = LicenseHandler.DiagTimer.ConditionallyCreateTimer(string.Format("License Action #{0}: {1}", _id, ActionType), string.Format("Lic={0}", license), TraceLevel.Info, false);
             try
             {
                 DoAction();
@@ -155,9 +155,9 @@ namespace Agilent.SA.LicenseHandler
             // The event is set even when nothing was enqueued. The loop then finds an empty queue
             // and resets it.
             _newEventReceived.Set();
-            if (DebugSwitch.TraceVerbose)
+            if (LicenseHandler.DebugSwitch.TraceVerbose)
             {
-                Trace.WriteLine(string.Format("{0} queue count = {1}, enqueued: {2}", GetType().Name, queueLength, action.ToString()), DebugSwitch.DisplayName);
+                Trace.WriteLine(string.Format("{0} queue count = {1}, enqueued: {2}", GetType().Name, queueLength, action.ToString()), LicenseHandler.DebugSwitch.DisplayName);
             }
 
         }
@@ -176,7 +176,7 @@ namespace Agilent.SA.LicenseHandler
         private void ActionLoop()
         {
             
-            DiagTimer diagTimer = DiagTimer.ConditionallyCreateTimer(string.Format("{0}.ActionLoop()", GetType().Name), "", TraceLevel.Info, false);
+            LicenseHandler.DiagTimer diagTimer = LicenseHandler.DiagTimer.ConditionallyCreateTimer(string.Format("{0}.ActionLoop()", GetType().Name), "", TraceLevel.Info, false);
             while (!_disposed)
             {
                 try
@@ -242,7 +242,7 @@ namespace Agilent.SA.LicenseHandler
         {
             if (_disposed) // don't do ANYTHING if the class is disposed.
                 return;
-            DiagTimer diagTimer = DiagTimer.ConditionallyCreateTimer(string.Format("{0}.Dispose()", GetType().Name), "", TraceLevel.Info, false);
+            LicenseHandler.DiagTimer diagTimer = LicenseHandler.DiagTimer.ConditionallyCreateTimer(string.Format("{0}.Dispose()", GetType().Name), "", TraceLevel.Info, false);
             string errorMessage = null;
             // The flag is set before clearing and signaling so the loop exits instead of taking
             // another action. Any action already running sees ShuttingDown and cuts short its
@@ -302,10 +302,10 @@ namespace Agilent.SA.LicenseHandler
             if (waitUntilTime > _waitUntilTime)
             {
                 _waitUntilTime = waitUntilTime;
-                if (DebugSwitch.TraceVerbose)
+                if (LicenseHandler.DebugSwitch.TraceVerbose)
                 {
                     string waitText = waitUntilTime.ToString("hh:mm:ss.fff");
-                    Trace.WriteLine(string.Format("{0}; setting 'wait until time' to {1}", ToString(), waitText), DebugSwitch.DisplayName);
+                    Trace.WriteLine(string.Format("{0}; setting 'wait until time' to {1}", ToString(), waitText), LicenseHandler.DebugSwitch.DisplayName);
                 }
             }
         }
@@ -351,9 +351,9 @@ namespace Agilent.SA.LicenseHandler
                 }
             }
             diagTimer.Stop();
-            if (DebugSwitch.TraceVerbose)
+            if (LicenseHandler.DebugSwitch.TraceVerbose)
             {
-                Trace.WriteLine(string.Format("{0} waited for other ALP events for {1} ms", ToString(), (int)diagTimer.ElapsedMilliseconds), DebugSwitch.DisplayName);
+                Trace.WriteLine(string.Format("{0} waited for other ALP events for {1} ms", ToString(), (int)diagTimer.ElapsedMilliseconds), LicenseHandler.DebugSwitch.DisplayName);
             }
         }
         private static DateTime _waitUntilTime = DateTime.MinValue;

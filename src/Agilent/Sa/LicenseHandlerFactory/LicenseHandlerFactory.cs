@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Remoting.Lifetime;
 using Agilent.SA.LicenseHandlerInterfaces;
 using Agilent.SA.LicenseHandler;
-using LicenseHandlerInterfaces;
 
 namespace Agilent.SA.LicenseHandlerFactory
 {
