@@ -78,7 +78,7 @@ namespace Agilent.SA.LicenseHandler
 
                         initAlpTimer.Stop(argEx.GetType().Name + ", failed to connect");
 
-                        return;
+                        break;
                     }
                     catch (LicenseServerConnectionFailureException ex)
                     {
@@ -99,7 +99,7 @@ namespace Agilent.SA.LicenseHandler
                         {
                             // exception or timeout, just give up
                             initAlpTimer.Stop("timed out trying to connect");
-                            return;
+                            break;
                         }
                     }
                 }
@@ -124,7 +124,7 @@ namespace Agilent.SA.LicenseHandler
 
                 try
                 {
-                    if (xSAConfiguration.IsLoaded)
+                    if (m_alpInitialized && xSAConfiguration.IsLoaded)
                     {
                         IxSAConfigMaintenance xmaint = xSAConfiguration.MaintenanceInstance;
                         if (xmaint != null)
@@ -2204,7 +2204,7 @@ namespace Agilent.SA.LicenseHandler
 
             if (installedLicenses.Count == 0)
             {
-                return null;
+                return new string[0];
             }
 
             foreach (CustomerLicenseInfo licInfo in installedLicenses.Values)
@@ -3080,6 +3080,8 @@ namespace Agilent.SA.LicenseHandler
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
 
             PhysicalLicenseKey key = ParseOption(option, true);
+            featName = key.Feature;
+            ver = key.VersionText;
             ServiceEnabledLicenseInfo license = new ServiceEnabledLicenseInfo(featName, ver, null);
             Thread.CurrentThread.CurrentCulture = cultureOrig;
 
