@@ -1,7 +1,7 @@
 // Stand-in for the installed-license store's library (see README). The store is a folder of .lic
 // files on this machine, named by the "LicenseStore.Path" setting of the program's App.config
-// (default: LicenseStore in the user's local application data). A file dropped into the folder is
-// filed as "<feature> <version>.lic", one per FEATURE line; while the store runs, it raises the
+// (default: LicenseStore in the user's local application data). A file of one license dropped into
+// the folder is filed as "<feature> <version>.lic"; while the store runs, it raises the
 // installed, removed and expired events as files come and go and licenses expire, and the time
 // rollback event when the clock goes back. The vendor's signature check is not here: TryValidate
 // refuses every license, so no license is ever valid through this store.
@@ -17,7 +17,7 @@ namespace Keysight.Ccl.Licensing.Api.Full
 {
     public static class AgilentLicenseProvider
     {
-        public const string PathSetting = "LicenseStore.Path";
+        private const string PathSetting = "LicenseStore.Path";
         private const string Extension = ".lic";
         private const int PollMs = 1000;
         private static readonly TimeSpan RollbackTolerance = TimeSpan.FromMinutes(1);
