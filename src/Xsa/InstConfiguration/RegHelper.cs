@@ -36,13 +36,16 @@ namespace Xsa.InstConfiguration
             set { SetValue(ApplicationConfigPath, PowerOnModeValue, value, false); }
         }
 
-        /// <summary>The applications in start-up order, each "SCPI name,preload" (e.g. "SA,True").</summary>
+        /// <summary>
+        /// The applications in start-up order, each "SCPI name,preload" (e.g. "SA,True"); empty
+        /// when none is stored.
+        /// </summary>
         public static string[] ApplicationList
         {
             get
             {
                 string[] list;
-                TryGetValue(ApplicationConfigPath, ApplicationListValue, out list, null, false);
+                TryGetValue(ApplicationConfigPath, ApplicationListValue, out list, new string[0], false);
                 return list;
             }
             set { SetValue(ApplicationConfigPath, ApplicationListValue, value, false); }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Agilent.SA.Application;
 
 namespace Agilent.SA.InstInterfaces
 {

@@ -4,7 +4,6 @@ using Xsa.InstConfiguration;
 using Agilent.SA.InstInterfaces;
 using System.Collections;
 using System.Collections.Generic;
-using Agilent.SA.Application;
 using Agilent.SA.LicenseHandlerInterfaces;
 using Agilent.SA.LogicalLicenseInterfaces;
 using Agilent.SA.SystemApplication;

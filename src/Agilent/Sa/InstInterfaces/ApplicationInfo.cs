@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using Agilent.SA.InstInterfaces;
 using Agilent.SA.LogicalLicenseInterfaces;
 
-namespace Agilent.SA.Application
+namespace Agilent.SA.InstInterfaces
 {
     /// <summary>
     /// One installed application as its descriptor (or, for an external application, its
