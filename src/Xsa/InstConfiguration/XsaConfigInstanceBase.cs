@@ -148,10 +148,11 @@ namespace Xsa.InstConfiguration
             get { return _appSettings; }
         }
 
+        /// <summary>The section's key/value pairs, or null. Each call reads a copy, as Mono's handler takes the attributes it reads off the node.</summary>
         public IDictionary GetSection(string sectionName)
         {
             XmlNode section = _document.DocumentElement[sectionName];
-            return section == null ? null : (IDictionary)new DictionarySectionHandler().Create(null, null, section);
+            return section == null ? null : (IDictionary)new DictionarySectionHandler().Create(null, null, section.CloneNode(true));
         }
 
         public Dictionary<string, IxSAProcessConfiguration> Configs
