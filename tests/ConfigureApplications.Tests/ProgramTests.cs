@@ -7,6 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Agilent.Sa.SystemBase;
 using Agilent.SA.Forms;
+using Agilent.SA.InstInterfaces;
 using Agilent.SA.Utility;
 using ListViewInUserControlTest;
 using Xsa.InstConfiguration;
@@ -169,6 +170,29 @@ namespace ConfigureApplications.Tests
                     Assert.Equal("TRX-B", xSAConfiguration.Instance.CurrentProcessConfigName);
                 });
                 Shipped.Load();
+            }
+        }
+
+        [Fact]
+        public void WaitWindowClosesWhenTheApplicationsAreBuilt()
+        {
+            using (new RunningHandler())
+            {
+                try
+                {
+                    bool built = false;
+                    var waiting = new Thread(() => built = Agilent.SA.Utility.ConfigureApplications.CreateApplicationContainerEquivalent(true)) { IsBackground = true };
+                    waiting.SetApartmentState(ApartmentState.STA);
+                    waiting.Start();
+                    Assert.True(waiting.Join(TimeSpan.FromSeconds(30)), "the wait window stays open");
+                    Assert.True(built);
+                }
+                finally
+                {
+                    Agilent.SA.Utility.ConfigureApplications.CleanupLicenseProvider();
+                    InstrumentServiceProvider.AddService<IApplicationContainer>(null);
+                    InstrumentServiceProvider.AddService<IApplicationFinder>(null);
+                }
             }
         }
 

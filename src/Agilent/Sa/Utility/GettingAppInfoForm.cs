@@ -6,7 +6,7 @@ namespace Agilent.SA.Utility
     /// <summary>
     /// The wait window shown while the application container is built on another thread. It has
     /// no progress bar (see CreateApplicationContainerEquivalent); the caller closes it when the
-    /// work is done.
+    /// work is done, from the work's thread through Invoke.
     /// </summary>
     public class GettingAppInfoForm : Form
     {
@@ -25,6 +25,9 @@ namespace Agilent.SA.Utility
             StartPosition = FormStartPosition.CenterScreen;
             ShowInTaskbar = false;
             Controls.Add(message);
+            // The work may end before the window is shown; with its handle made here, the end of
+            // the work is always passed to this thread to close the window.
+            CreateHandle();
         }
     }
 }
