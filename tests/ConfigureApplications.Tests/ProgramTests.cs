@@ -164,6 +164,9 @@ namespace ConfigureApplications.Tests
         {
             using (new RunningApplications())
             {
+                // The prebuilt container skips the default power-on mode that building one writes.
+                using (var regKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Shipped.RegistryRoot + "Application.Config.TRX-B"))
+                    regKey.SetValue("PowerOnMode", "SA");
                 RunWindow(new[] { "-t:M9420A/extra" }, window =>
                 {
                     Assert.Equal("Configure Applications - M9420A", OnWindow(window, () => window.Text));
