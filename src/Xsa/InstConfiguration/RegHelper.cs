@@ -138,7 +138,6 @@ namespace Xsa.InstConfiguration
             catch (Exception e)
             {
                 Report("TryGetValue", path + "\\" + valueName, e);
-                value = defaultValue;
                 return false;
             }
         }
