@@ -107,9 +107,17 @@ namespace ConfigureApplications.Tests
                 Assert.False(File.Exists(filed));
                 RunningHandler.WaitFor(() => !handler.IsLicenseInstalled(PulseOptionInfo, false));
 
-                Assert.True(handler.InstallLicenseFile(text));
-                RunningHandler.WaitFor(() => File.Exists(filed) && handler.IsLicenseInstalled(PulseOptionInfo, false));
+                var optionInfo = new PhysicalLicenseCreationInfo("LHB-OPT", "1.000", "", EnablesUiType.NoUserInterface, PhysicalLicenseOS.All, null);
+                string optionFiled = Path.Combine(run.StoreFolder, "LHB-OPT 1.000.lic");
+                Assert.True(handler.InstallLicenseFile(text + Environment.NewLine + text.Replace("PLS-OPT", "LHB-OPT")));
+                RunningHandler.WaitFor(() => File.Exists(filed) && File.Exists(optionFiled)
+                                             && handler.IsLicenseInstalled(PulseOptionInfo, false) && handler.IsLicenseInstalled(optionInfo, false));
+                Assert.Equal(text, File.ReadAllText(filed));
                 Assert.True(handler.RemoveLicenseFile(PulseOption));
+                RunningHandler.WaitFor(() => !handler.IsLicenseInstalled(PulseOptionInfo, false));
+                Assert.Equal(new[] { optionFiled }, Directory.GetFiles(run.StoreFolder));
+                Assert.True(handler.IsLicenseInstalled(optionInfo, false));
+                Assert.True(handler.RemoveLicenseFile("LHB-OPT"));
                 Assert.Empty(Directory.GetFiles(run.StoreFolder));
             }
         }

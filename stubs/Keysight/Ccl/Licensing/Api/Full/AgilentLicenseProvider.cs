@@ -1,6 +1,6 @@
 // Stand-in for the installed-license store's library (see README). The store is a folder of .lic
 // files on this machine, named by the "LicenseStore.Path" setting of the program's App.config
-// (default: LicenseStore in the user's local application data). A file of one license dropped into
+// (default: LicenseStore in the user's local application data). Each license of a file dropped into
 // the folder is filed as "<feature> <version>.lic"; while the store runs, it raises the
 // installed, removed and expired events as files come and go and licenses expire, and the time
 // rollback event when the clock goes back. The vendor's signature check is not here: TryValidate
@@ -11,6 +11,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace Keysight.Ccl.Licensing.Api.Full
@@ -138,8 +139,8 @@ namespace Keysight.Ccl.Licensing.Api.Full
         }
 
         /// <summary>
-        /// Files a dropped file that holds one license as "&lt;feature&gt; &lt;version&gt;.lic",
-        /// replacing the license it had.
+        /// Files each license of a dropped file as "&lt;feature&gt; &lt;version&gt;.lic", the text of
+        /// its FEATURE with the continuation lines, replacing the license that name had.
         /// </summary>
         private static void FileDroppedLicenses()
         {
@@ -147,14 +148,17 @@ namespace Keysight.Ccl.Licensing.Api.Full
             {
                 try
                 {
-                    List<AgilentLicense> licenses = AgilentLicense.Parse(File.ReadAllText(file)).ToList();
-                    if (licenses.Count != 1)
+                    Dictionary<string, string> features = Regex.Split(File.ReadAllText(file), @"(?<!\\\r?)\n")
+                        .Select(part => part.TrimEnd('\r'))
+                        .Where(part => AgilentLicense.Parse(part).Any())
+                        .GroupBy(part => FileName(AgilentLicense.Parse(part).First()))
+                        .ToDictionary(name => name.Key, name => name.Last());
+                    if (features.Count == 0 || features.Count == 1 && features.ContainsKey(Path.GetFileName(file)))
                         continue;
-                    string filed = Path.Combine(LicensePath, FileName(licenses[0]));
-                    if (Path.GetFileName(file) == Path.GetFileName(filed))
-                        continue;
-                    File.Delete(filed);
-                    File.Move(file, filed);
+                    foreach (KeyValuePair<string, string> feature in features)
+                        File.WriteAllText(Path.Combine(LicensePath, feature.Key), feature.Value);
+                    if (!features.ContainsKey(Path.GetFileName(file)))
+                        File.Delete(file);
                 }
                 catch (IOException)
                 {
