@@ -33,15 +33,21 @@ namespace Keysight.Ccl.Licensing.Api.Full
         /// <summary>A license file on this machine serves an uncounted license only.</summary>
         public bool IsUsableLocally { get { return !IsCountedLicense; } }
 
+        /// <summary>The FEATURE line's text, with its continuation lines, as the file had it.</summary>
+        internal string Text { get; private set; }
+
         /// <summary>The FEATURE lines of a license file's text.</summary>
         internal static IEnumerable<AgilentLicense> Parse(string text)
         {
-            string joined = Regex.Replace(text, @"\s*\\\r?\n\s*", " ");
-            foreach (string line in joined.Split('\n'))
+            foreach (string line in Regex.Split(text, @"(?<!\\\r?)\n"))
             {
-                List<string> fields = Split(line);
+                List<string> fields = Split(Regex.Replace(line, @"\s*\\\r?\n\s*", " "));
                 if (fields.Count >= 6 && fields[0] == "FEATURE")
-                    yield return FromFields(fields);
+                {
+                    AgilentLicense license = FromFields(fields);
+                    license.Text = line.TrimEnd('\r');
+                    yield return license;
+                }
             }
         }
 

@@ -11,7 +11,6 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
-using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace Keysight.Ccl.Licensing.Api.Full
@@ -148,11 +147,9 @@ namespace Keysight.Ccl.Licensing.Api.Full
             {
                 try
                 {
-                    Dictionary<string, string> features = Regex.Split(File.ReadAllText(file), @"(?<!\\\r?)\n")
-                        .Select(part => part.TrimEnd('\r'))
-                        .Where(part => AgilentLicense.Parse(part).Any())
-                        .GroupBy(part => FileName(AgilentLicense.Parse(part).First()))
-                        .ToDictionary(name => name.Key, name => name.Last());
+                    Dictionary<string, string> features = new Dictionary<string, string>();
+                    foreach (AgilentLicense license in AgilentLicense.Parse(File.ReadAllText(file)))
+                        features[FileName(license)] = license.Text;
                     if (features.Count == 0 || features.Count == 1 && features.ContainsKey(Path.GetFileName(file)))
                         continue;
                     foreach (KeyValuePair<string, string> feature in features)
