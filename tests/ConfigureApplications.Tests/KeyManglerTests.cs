@@ -35,5 +35,16 @@ namespace ConfigureApplications.Tests
 
             Assert.Equal(6, KeyDemangler.DemangleKey(pieces).Length);
         }
+
+        [Fact]
+        public void NoAuthorizationReplyPassesForAMissingValidator()
+        {
+            AuthenticationService service = AuthenticationService.Instance;
+            uint challenge = service.GenerateChallengeCode("ConfigureApplications");
+
+            Assert.NotEqual(0u, challenge);
+            Assert.False(service.ValidateAuthorizationCode("ConfigureApplications", 0u, "NoSuchValidator"));
+            Assert.False(service.ValidateAuthorizationCode("ConfigureApplications", "not a number", "NoSuchValidator"));
+        }
     }
 }

@@ -52,6 +52,24 @@ namespace ConfigureApplications.Tests
         }
 
         [Fact]
+        public void SubscribingToANewGroupWaitsForTheTablesReaders()
+        {
+            var table = new PhysicalLicenseTable();
+            var reading = new ManualResetEvent(false);
+            var release = new ManualResetEvent(false);
+            var reader = new Thread(() => table.StateLock.DoInReadLock(() => { reading.Set(); return release.WaitOne(); }));
+            reader.Start();
+            reading.WaitOne();
+
+            var subscriber = new Thread(() => table.SubscribeToGroup("PLS", GroupByEnum.StemId, (group, key, license, type) => { }));
+            subscriber.Start();
+            Assert.False(subscriber.Join(300));
+            release.Set();
+            Assert.True(subscriber.Join(5000));
+            reader.Join();
+        }
+
+        [Fact]
         public void TheActionQueueRunsItsActionsInOrderUntilDisposed()
         {
             var queue = new QueuedLicenseActionManager();

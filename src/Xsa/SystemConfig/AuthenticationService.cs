@@ -211,10 +211,9 @@ namespace Xsa.SystemConfig
             }
             // Compute the authorization code using the same method as the original
             uint testAuth = GenerateAuthCode(procConfigName, cce.ChallengeCode, validatorName);
-            // They should match as the data has not been corrupted.
-            bool ret = authCode == testAuth;
-            // A missing validator makes testAuth 0. Challenge codes themselves are never 0, but a
-            // reply of 0 will match in that case.
+            // They should match as the data has not been corrupted. A missing validator makes
+            // testAuth 0, so no reply is accepted for it.
+            bool ret = HasValidator(validatorName) && authCode == testAuth;
             return ret;
         }
 

@@ -192,7 +192,7 @@ namespace Agilent.SA.LicenseHandler
 
         public void SubscribeToGroup(string groupId, GroupByEnum groupType, PhysicalLicenseGroupChangedDelegate handler)
         {
-            _stateLock.DoInReadLock(DoSubscribeToGroup, groupId, groupType, handler);
+            _stateLock.DoInWriteLock(DoSubscribeToGroup, groupId, groupType, handler);
         }
 
         public void UnSubscribeToGroup(string groupId, PhysicalLicenseGroupChangedDelegate handler)
@@ -918,12 +918,12 @@ namespace Agilent.SA.LicenseHandler
             }
 
             /// <summary>
-            /// The group id goes through the same trim and upper-casing as in AddToGroup, so a
-            /// removal finds the group the license was added to.
+            /// The group id goes through the same trim and upper-casing as in AddToGroup, and a null
+            /// id names the empty group, so a removal finds the group the license was added to.
             /// </summary>
             public bool RemoveFromGroup(string groupId, PhysicalLicenseKey key, List<string> groupNameResults)
             {
-                groupId = groupId.Trim().ToUpperInvariant();
+                groupId = (groupId ?? string.Empty).Trim().ToUpperInvariant();
 
                 if (!ContainsKey(groupId))
                     return false;

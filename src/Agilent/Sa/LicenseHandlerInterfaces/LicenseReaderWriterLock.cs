@@ -65,6 +65,11 @@ namespace Agilent.SA.LicenseHandlerInterfaces
             InWriteLock(() => { action(arg1, arg2); return true; });
         }
 
+        public void DoInWriteLock<T1, T2, T3>(Action<T1, T2, T3> action, T1 arg1, T2 arg2, T3 arg3)
+        {
+            InWriteLock(() => { action(arg1, arg2, arg3); return true; });
+        }
+
         /// <summary>True when this thread holds the read or the write lock; else it reports why it was asked.</summary>
         public bool VerifyReadLockHeld(string context)
         {
