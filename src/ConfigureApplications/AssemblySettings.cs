@@ -97,7 +97,8 @@ namespace ConfigureApplications
 				doc = new XmlDocument();
                 // A null resolver stops the reader from fetching external DTDs or entities named
                 // in the file.
-                doc.Load(new XmlTextReader(path) { XmlResolver = null });
+				using (XmlTextReader reader = new XmlTextReader(path) { XmlResolver = null })
+					doc.Load(reader);
 
 				// Want to be flexible in case the app/assembly that is doing the reading 
 				// doesn't define the assemblySettings config section.
@@ -134,7 +135,8 @@ namespace ConfigureApplications
 				doc = new XmlDocument();
                 // A null resolver keeps the reader from following external references in the
                 // config file.
-                doc.Load(new XmlTextReader(cfgFile) { XmlResolver = null });
+				using (XmlTextReader reader = new XmlTextReader(cfgFile) { XmlResolver = null })
+					doc.Load(reader);
 				
 				// Want to be flexible in case the app/assembly that is doing the reading 
 				// doesn't define the assemblySettings config section.

@@ -232,5 +232,40 @@ namespace ConfigureApplications.Tests
             Assert.Contains("Usage: ConfigureApplication.exe [-c][-h]", RunProgram("-h"));
             Assert.Equal("", RunProgram("/x").Trim());
         }
+
+        /// <summary>Whether this process holds a POSIX lock, as the single-instance lock is.</summary>
+        private static bool HoldsALock()
+        {
+            string pid = Process.GetCurrentProcess().Id.ToString();
+            return File.ReadAllLines("/proc/locks").Any(l => l.Contains("POSIX") && l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[4] == pid);
+        }
+
+        [Fact]
+        public void AnUnknownArgumentAndMissingServicesReleaseTheSingleInstanceLock()
+        {
+            string directory = Environment.CurrentDirectory;
+            using (new Shipped.RegistryValues("System", Shipped.SystemValues))
+            using (var closer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                try
+                {
+                    Agilent.SA.Utility.ConfigureApplications.Main(new[] { "/x" });
+                    Assert.False(HoldsALock());
+
+                    // A service that does not run: the timer closes the "Check Services" box and Main returns.
+                    Shipped.Load(Shipped.Variant("isSecureStorageInitialized=\"false\"", "isSecureStorageInitialized=\"true\"",
+                                                 "value=\"60\"", "value=\"2\"", "value=\"1000\"", "value=\"10\""));
+                    closer.Tick += (s, e) => { foreach (Form box in Application.OpenForms.Cast<Form>().ToArray()) box.Close(); };
+                    closer.Start();
+                    Agilent.SA.Utility.ConfigureApplications.Main(new[] { "-h" });
+                    Assert.False(HoldsALock());
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = directory;
+                    Shipped.Load();
+                }
+            }
+        }
     }
 }

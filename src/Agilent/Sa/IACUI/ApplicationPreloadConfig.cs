@@ -257,13 +257,18 @@ namespace Agilent.SA.IACUI
             try
             {
                 //get memory
-                System.Management.ManagementClass wmi = new System.Management.ManagementClass("Win32_PhysicalMemory");
-                System.Management.ManagementObjectCollection instances = wmi.GetInstances();
-                foreach (System.Management.ManagementObject item in instances)
+                using (System.Management.ManagementClass wmi = new System.Management.ManagementClass("Win32_PhysicalMemory"))
+                using (System.Management.ManagementObjectCollection instances = wmi.GetInstances())
                 {
-                    // WMI reports Capacity as an unsigned 64-bit value, so it is unboxed as ulong
-                    // before narrowing.
-                    actualSize += (long)(ulong)item["Capacity"];
+                    foreach (System.Management.ManagementObject item in instances)
+                    {
+                        using (item)
+                        {
+                            // WMI reports Capacity as an unsigned 64-bit value, so it is unboxed as ulong
+                            // before narrowing.
+                            actualSize += (long)(ulong)item["Capacity"];
+                        }
+                    }
                 }
             }
             catch (Exception exc)

@@ -355,7 +355,7 @@ namespace Agilent.SA.SystemApplication
 
                     string modelNameOverride = ConfigurationManager.AppSettings["ModelName"];
                     if (!string.IsNullOrEmpty(modelNameOverride))
-                        modelName = modelNameOverride;
+                        ModelName = modelNameOverride;
 
                     modelDescription = AssemblyUtil.GetDescription(Assembly.GetEntryAssembly());
 
