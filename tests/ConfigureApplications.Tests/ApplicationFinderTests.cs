@@ -41,6 +41,7 @@ namespace ConfigureApplications.Tests
                 RegHelper.SetKeyValue(RegistryKeys.Applications, "ScpiName", "view", "viewer");
                 RegHelper.SetKeyValue(RegistryKeys.Applications, "ScpiID", 77, "viewer");
                 RegHelper.SetKeyValue(RegistryKeys.Applications, "ScpiName", "GONE", "missing");
+                RegHelper.SetKeyValue(RegistryKeys.Applications, "ExternalModule", module, "unnamed");
                 using (var apps = new RunningApplications())
                 {
                     ApplicationInfo viewer = apps.Finder.InstalledApplications["viewer"];
@@ -48,6 +49,7 @@ namespace ConfigureApplications.Tests
                     Assert.Equal("VIEW", viewer.ScpiName);
                     Assert.Equal(77, viewer.ApplicationID);
                     Assert.False(apps.Finder.InstalledApplications.ContainsKey("missing"));
+                    Assert.Equal("", apps.Finder.InstalledApplications["unnamed"].ScpiName);
                     Assert.True(apps.Catalog.ContainsKey("viewer"));
                 }
             }
@@ -79,6 +81,11 @@ namespace ConfigureApplications.Tests
                     Assert.Equal("Receiver", finder.GetAppNameByScpiName("RECeiver"));
                     Assert.Equal("EMI", finder.GetScpiLongNameByAppName("Receiver"));
                     Assert.Equal(Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar), finder.InstalledApplications["Receiver"].Codebase.TrimEnd('/'));
+
+                    // A licensed app that comes at run time is sorted after those found at start.
+                    finder.InstalledApplications.Remove("Monitor");
+                    finder.FindAppFromConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Applications", "Monitor", "Monitor.exe.config"));
+                    Assert.Equal("Monitor", finder.SortedLicensedApplications.Values.Last().Name);
 
                     // The back door adds an installed app only while its license is valid.
                     finder.DeleteBackDoorLicensedSWApp("Monitor");

@@ -148,6 +148,8 @@ namespace Agilent.Sa.SystemBase
 
                 string hwCap = _cfg["RequiredHwCapabilities"];
                 _app.SetRequiredHwCapabilities(hwCap);
+                // After every installed app, where start-up places an app missing from the registry list.
+                _app.Order = _installedApplications.Values.Select(a => a.Order).DefaultIfEmpty(-1).Max() + 1;
 
                 try
                 {
@@ -270,8 +272,9 @@ namespace Agilent.Sa.SystemBase
                                     _app.SetDependentApps(dependentApps);
                                 }
                             }
-                            catch
+                            catch (Exception depE)
                             {
+                                MessageLogger.Instance.PublishException("ApplicationFinder::GetInstalledApplications", depE);
                             }
                             string physicalFactories = _cfg["PhysicalLicenseFactories"];
 
@@ -395,9 +398,8 @@ namespace Agilent.Sa.SystemBase
                     appInfo.ExternalModuleArgs = str;
 
                     RegHelper.TryGetSubKeyValue(RegistryKeys.Applications, "ScpiName", names[i], out str, searchWow64Apps);
-                    // ScpiName is assumed present once ExternalModule exists; a missing value
-                    // leaves str null and ToUpper throws.
-                    appInfo.ScpiName = str.ToUpper();
+                    // A missing ScpiName reads as "", as it does for a built-in app.
+                    appInfo.ScpiName = (str ?? "").ToUpper();
 
 					int int1;
 

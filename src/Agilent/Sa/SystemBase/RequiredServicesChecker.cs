@@ -171,9 +171,11 @@ namespace Agilent.Sa.SystemBase
 					try
 					{
 						ProcessStartInfo procInfo = new ProcessStartInfo(instCommonServicesPath);
-						Process process = new Process();
-						process.StartInfo = procInfo;
-						process.Start();
+						using (Process process = new Process())
+						{
+							process.StartInfo = procInfo;
+							process.Start();
+						}
 					}
 					catch (Exception e)
 					{

@@ -110,7 +110,9 @@ namespace Agilent.Sa.SystemBase
 			{
 				try
 				{
-					RegisterIpv4Ipv6ServerChannels("xSA", _instrumentPort);
+					RegisterIpv4Ipv6ServerChannels("xSA", ref _instrumentPort);
+					InstrumentServiceProvider.RemoveKeyValue("InstrumentPort");
+					InstrumentServiceProvider.AddKeyValue("InstrumentPort", _instrumentPort);
 					success = true;
 				}
 				catch(Exception e)
@@ -125,7 +127,7 @@ namespace Agilent.Sa.SystemBase
 			}
 			if (!success)
 			{
-				MessageLogger.Instance.PublishData("Unable to Register Channel " + _instrumentPort.ToString() + " after " + numTasks + " attempts", EventLogEntryType.Error);
+				MessageLogger.Instance.PublishData("Unable to Register Channel " + _instrumentPort.ToString() + " after " + (numTasks - 1) + " attempts", EventLogEntryType.Error);
 			}
 		}
 
@@ -175,7 +177,8 @@ namespace Agilent.Sa.SystemBase
 
 			try
 			{
-				RegisterIpv4Ipv6ServerChannels("Physics", port);
+				RegisterIpv4Ipv6ServerChannels("Physics", ref port);
+				_physicsPort = port;
 			}
 			catch(Exception e)
 			{
@@ -189,8 +192,10 @@ namespace Agilent.Sa.SystemBase
 		/// The channel names are "xSA1_v4", "xSA2_v4", ..., "xSA1_v6", ..., "xSAlocal_v6", "xSAlocal_v4".
 		/// Note that the "xSAlocal" name without suffix is not registered, in order to allow local
 		/// other services register local port without registration conflict. Maybe we don't want to do this.
+		/// Only the loopback channels accept the full type filter; those bound to the host addresses take the low one.
+		/// A port found taken is replaced by a free one, and port returns the one the channels use.
 		///</summary>
-        public static void RegisterIpv4Ipv6ServerChannels(string name, int port)
+        public static void RegisterIpv4Ipv6ServerChannels(string name, ref int port)
         {
             IPAddress[] addresses = Dns.GetHostAddresses(Dns.GetHostName());
             if (addresses == null)
@@ -198,7 +203,7 @@ namespace Agilent.Sa.SystemBase
 
             var props = new ListDictionary();
             props["port"] = port;
-            props["typeFilterLevel"] = "Full";
+            props["typeFilterLevel"] = "Low";
             props["includeVersions"] = "False";
             try { props["machineName"] = Dns.GetHostName(); }
             catch { props["machineName"] = Environment.MachineName; }
@@ -223,6 +228,7 @@ namespace Agilent.Sa.SystemBase
                 suffix += 1;
             }
 
+            props["typeFilterLevel"] = "Full";    // loopback only: local callers may pass callbacks
             // REGISTER local loop-back IPv6 address first, otherwise the IPv6 channel is
             // NEVER CALLED.
             if (Socket.OSSupportsIPv6)
@@ -239,7 +245,8 @@ namespace Agilent.Sa.SystemBase
 
         private static bool RegisterChannel(ListDictionary channelProperties)
 		{
-            if (_registeredChannels.ContainsKey(channelProperties["bindTo"].ToString()))
+            string key = channelProperties["bindTo"] + ":" + channelProperties["port"];
+            if (_registeredChannels.ContainsKey(key))
                 return true;
 
 			try
@@ -249,7 +256,7 @@ namespace Agilent.Sa.SystemBase
 				var serverProvider = new BinaryServerFormatterSinkProvider(formatterProps, null);
 				var channel = new TcpServerChannel(channelProperties, serverProvider);
 				ChannelServices.RegisterChannel(channel, false);
-                _registeredChannels.Add(channelProperties["bindTo"].ToString(), channelProperties["port"].ToString());
+                _registeredChannels.Add(key, channelProperties["port"].ToString());
 
 				var diagRuntimeData = InstrumentServiceProvider.GetService<IDiagRuntimeData>();
 				if (diagRuntimeData != null)

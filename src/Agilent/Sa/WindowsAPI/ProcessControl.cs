@@ -112,23 +112,24 @@ namespace Agilent.SA.WindowsAPI
         }
 
         /// <summary>
-        /// Eleven 4-byte fields give 44 bytes. This size is passed to GetProcessMemoryInfo so that
-        /// the extended layout, including PrivateUsage, is filled.
+        /// Two 4-byte fields and nine pointer-sized sizes give 44 bytes in a 32-bit process and 80
+        /// in a 64-bit one. This size is passed to GetProcessMemoryInfo so that the extended layout,
+        /// including PrivateUsage, is filled.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential, Size = 44)]
+        [StructLayout(LayoutKind.Sequential)]
         private struct PROCESS_MEMORY_COUNTERS_EX
         {
             public int cb;
             public int PageFaultCount;
-            public int PeakWorkingSetSize;
-            public int WorkingSetSize;
-            public int QuotaPeakPagedPoolUsage;
-            public int QuotaPagedPoolUsage;
-            public int QuotaPeakNonPagedPoolUsage;
-            public int QuotaNonPagedPoolUsage;
-            public int PagefileUsage;
-            public int PeakPagefileUsage;
-            public int PrivateUsage;
+            public IntPtr PeakWorkingSetSize;
+            public IntPtr WorkingSetSize;
+            public IntPtr QuotaPeakPagedPoolUsage;
+            public IntPtr QuotaPagedPoolUsage;
+            public IntPtr QuotaPeakNonPagedPoolUsage;
+            public IntPtr QuotaNonPagedPoolUsage;
+            public IntPtr PagefileUsage;
+            public IntPtr PeakPagefileUsage;
+            public IntPtr PrivateUsage;
         }
 
 		//
@@ -171,10 +172,10 @@ namespace Agilent.SA.WindowsAPI
 			private static extern int TerminateProcess(IntPtr hProcess, int uExitCode);
 
 		[DllImport("kernel32.dll", SetLastError=true)]
-			private static extern int GetProcessWorkingSetSize (IntPtr hProcess, ref int lpMinimumWorkingSetSize,ref int lpMaximumWorkingSetSize);
+			private static extern int GetProcessWorkingSetSize (IntPtr hProcess, ref IntPtr lpMinimumWorkingSetSize,ref IntPtr lpMaximumWorkingSetSize);
 
-		[DllImport("kernel32.dll")]
-			private static extern int SetProcessWorkingSetSize(IntPtr proc, int min, int max);
+		[DllImport("kernel32.dll", SetLastError=true)]
+			private static extern int SetProcessWorkingSetSize(IntPtr proc, IntPtr min, IntPtr max);
 
 		[DllImport("kernel32.dll", SetLastError=true)]
 			private static extern int GetLastError();
@@ -232,6 +233,7 @@ namespace Agilent.SA.WindowsAPI
 								// result is not checked, so success stays true even if termination
 								// fails.
 								TerminateProcess(ptrOpenProcess, 10);
+								CloseHandle(ptrOpenProcess);
 								// Without isKillAll, only the first matching instance that could
 								// be opened is ended. Instances that cannot be opened are skipped.
 								if (!isKillAll)
@@ -265,7 +267,7 @@ namespace Agilent.SA.WindowsAPI
             IntPtr proc = GetCurrentProcess();
             // Passing -1 for both sizes asks Windows to trim the working set as far as it can.
             // Pages fault back in when they are next touched.
-            SetProcessWorkingSetSize(proc,-1 , -1);
+            SetProcessWorkingSetSize(proc, (IntPtr)(-1), (IntPtr)(-1));
 
 		}
 
@@ -296,12 +298,13 @@ namespace Agilent.SA.WindowsAPI
 							// found, even if the size call failed; in that case the error code is
 							// written to the console.
 							IntPtr ptrOpenProcess = OpenProcess(PROCESS_QUERY_INFORMATION | PROCESS_SET_QUOTA, 0, (int)PE.th32ProcessID);
-							int bMemryFlush = SetProcessWorkingSetSize(ptrOpenProcess , min, max);
+							int bMemryFlush = SetProcessWorkingSetSize(ptrOpenProcess , (IntPtr)min, (IntPtr)max);
 							if (bMemryFlush == 0)
 							{
-								int ret = GetLastError();
+								int ret = Marshal.GetLastWin32Error();
 								System.Console.WriteLine("Error: " + ret.ToString());
 							}
+							CloseHandle(ptrOpenProcess);
 							return(true);
 						}
 					} while( Process32Next(handle, ref PE) != 0);
@@ -347,12 +350,16 @@ namespace Agilent.SA.WindowsAPI
 
                             // Only the first match is read. True means the process was found, not
                             // that the values were read.
-                            int bMemryFlush = GetProcessWorkingSetSize(ptrOpenProcess, ref min, ref max);
+                            IntPtr minSize = IntPtr.Zero, maxSize = IntPtr.Zero;
+                            int bMemryFlush = GetProcessWorkingSetSize(ptrOpenProcess, ref minSize, ref maxSize);
+                            min = (int)minSize.ToInt64();
+                            max = (int)maxSize.ToInt64();
 							if (bMemryFlush == 0)
 							{
-								int ret = GetLastError();
+								int ret = Marshal.GetLastWin32Error();
 								System.Console.WriteLine("Error: " + ret.ToString());
 							}
+							CloseHandle(ptrOpenProcess);
 							return(true);
 						}
 					} while( Process32Next(handle, ref PE) != 0);
@@ -374,7 +381,7 @@ namespace Agilent.SA.WindowsAPI
 		/// Get all the processes for a given name in the system.
 		/// </summary>
 		/// <param name="applicationName"></param>
-		/// <returns></returns>
+		/// <returns>the ids of the matching processes</returns>
 		public static ArrayList GetProcessByName(string applicationName)
 		{
 			ArrayList arrayPE = new ArrayList();
@@ -393,7 +400,7 @@ namespace Agilent.SA.WindowsAPI
 				{
 					if (String.Compare(PE.szExeFile, applicationName , true) == 0) // case insenstive compare
 					{
-						arrayPE.Add(handle);
+						arrayPE.Add((int)PE.th32ProcessID);
 					}
 				} while( Process32Next(handle, ref PE) != 0);
 			}
@@ -539,9 +546,10 @@ namespace Agilent.SA.WindowsAPI
 			handle = OpenProcess(PROCESS_SET_INFORMATION  | PROCESS_QUERY_INFORMATION ,0, pid);
 			if (handle != IntPtr.Zero)
 			{
-				Agilent.SA.WindowsAPI.WinUser32.ShowWindow(handle,WinConstants.SW_RESTORE);
-				Agilent.SA.WindowsAPI.WinUser32.BringWindowToTop(handle);
-				Agilent.SA.WindowsAPI.WinUser32.SetForegroundWindow(handle);
+				IntPtr window = System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;
+				Agilent.SA.WindowsAPI.WinUser32.ShowWindow(window,WinConstants.SW_RESTORE);
+				Agilent.SA.WindowsAPI.WinUser32.BringWindowToTop(window);
+				Agilent.SA.WindowsAPI.WinUser32.SetForegroundWindow(window);
 				WindowsAPI.ProcessControl.CloseHandle(handle);
 			}
 		}
@@ -553,15 +561,15 @@ namespace Agilent.SA.WindowsAPI
             handle = OpenProcess(PROCESS_QUERY_INFORMATION, 0, pid);
             // Counters start zeroed, so 0 is returned when the process cannot be opened.
             var counters = new PROCESS_MEMORY_COUNTERS_EX();
-            counters.PrivateUsage = 0;
+            counters.PrivateUsage = IntPtr.Zero;
             if (handle != IntPtr.Zero)
             {
-                // The size passed tells the call which layout to fill. The 44-byte size selects
-                // the extended form that holds PrivateUsage.
+                // The size passed tells the call which layout to fill. The extended form's size
+                // selects the form that holds PrivateUsage.
                 GetProcessMemoryInfo(handle, out counters, Marshal.SizeOf(counters));
                 CloseHandle(handle);
             }
-            return counters.PrivateUsage;
+            return (int)counters.PrivateUsage.ToInt64();
         }
 
         public static int GetProcessWorkingSetSize()
@@ -570,14 +578,14 @@ namespace Agilent.SA.WindowsAPI
             int pid = GetCurrentProcessId();
             handle = OpenProcess(PROCESS_QUERY_INFORMATION, 0, pid);
             var counters = new PROCESS_MEMORY_COUNTERS_EX();
-            counters.WorkingSetSize = 0;
+            counters.WorkingSetSize = IntPtr.Zero;
             if (handle != IntPtr.Zero)
             {
                 GetProcessMemoryInfo(handle, out counters, Marshal.SizeOf(counters));
                 CloseHandle(handle);
             }
             // The value is in bytes and held as int.
-            return counters.WorkingSetSize;
+            return (int)counters.WorkingSetSize.ToInt64();
         }
 	}
 }

@@ -100,7 +100,7 @@ namespace Agilent.SA.WindowsAPI
 		public const uint SWP_NOSIZE = 0x0001;
 		public const uint SWP_NOMOVE = 0x0002;
 		public const uint SWP_SHOWWINDOW = 0x0040;
-		public const uint SWP_ACTIVATE = 0x0010;
+		public const uint SWP_NOACTIVATE = 0x0010;
 
 		public const int FLASHW_STOP = 0; 
 		public const int FLASHW_CAPTION = 0x00000001;
