@@ -66,7 +66,7 @@ namespace ConfigureApplications.Tests
                 {
                     taken.Stop();
                     Assert.NotEqual(port, channel.Port);
-                    Assert.Equal("hello", Say(host.ToString(), channel.Port, "EchoMoved"));
+                    Assert.Equal("hello", Say("localhost", channel.Port, "EchoMoved"));
                 });
             }
             finally
