@@ -62,6 +62,7 @@ namespace Xsa.SystemConfig
         #region Singleton Instance
 
         private static AuthenticationService _instance;
+        private static readonly object _instanceLock = new object();
 
         /// <summary>
         /// The single instance of the AuthenticationService class.
@@ -70,13 +71,14 @@ namespace Xsa.SystemConfig
         {
             get
             {
-                // This check is not locked, so two threads arriving at once could each build a
-                // separate instance.
-                if (_instance == null)
+                lock (_instanceLock)
                 {
-                    _instance = new AuthenticationService();
+                    if (_instance == null)
+                    {
+                        _instance = new AuthenticationService();
+                    }
+                    return _instance;
                 }
-                return _instance;
             }
         }
 
@@ -172,8 +174,6 @@ namespace Xsa.SystemConfig
         public uint GenerateChallengeCode(string procConfigName)
         {
             uint code = 0;
-            // The lock covers only the generation path. Validation reads _processChallengeCodes
-            // without taking it.
             lock (_stateLock)
             {
                 ChallengeCodeEntry cce;
@@ -199,11 +199,14 @@ namespace Xsa.SystemConfig
         {
             // Validation never creates an entry, so a process must ask for a challenge before any
             // reply can be accepted.
-            if (!_processChallengeCodes.ContainsKey(procConfigName))
+            ChallengeCodeEntry cce;
+            lock (_stateLock)
             {
-                return false;
+                if (!_processChallengeCodes.TryGetValue(procConfigName, out cce))
+                {
+                    return false;
+                }
             }
-            ChallengeCodeEntry cce = _processChallengeCodes[procConfigName];
             // Closes the door to informationally inspired hackers
             if (cce.IsExpired)
             {
@@ -255,7 +258,10 @@ namespace Xsa.SystemConfig
 
         internal bool HasChallengeCode(string procConfigName)
         {
-            return _processChallengeCodes.ContainsKey(procConfigName);
+            lock (_stateLock)
+            {
+                return _processChallengeCodes.ContainsKey(procConfigName);
+            }
         }
 
         /// <summary>

@@ -957,6 +957,13 @@ namespace Agilent.SA.LicenseHandler
             if (_disposed)
                 return;
             _disposed = true;
+            lock (_lockState)
+            {
+                foreach (IPhysicalLicense authorizingLicense in _authorizingLicenses)
+                {
+                    authorizingLicense.Changed -= new PhysicalLicenseChangeEventDelegate(AuthorizingLicense_Changed);
+                }
+            }
             Clear();
         }
 

@@ -524,9 +524,12 @@ namespace Agilent.SA.LicenseHandler
         /// </summary>
         public void NotifyLicensesChanged()
         {
-            NeedRefreshInstalledLicenses = true;
-            _licenseKeys.Clear();
-            _licensedFeatures.Clear();
+            lock (_stateLock)
+            {
+                NeedRefreshInstalledLicenses = true;
+                _licenseKeys.Clear();
+                _licensedFeatures.Clear();
+            }
         }
 
         /// <summary>
