@@ -177,9 +177,6 @@ namespace Agilent.SA.WindowsAPI
 		[DllImport("kernel32.dll", SetLastError=true)]
 			private static extern int SetProcessWorkingSetSize(IntPtr proc, IntPtr min, IntPtr max);
 
-		[DllImport("kernel32.dll", SetLastError=true)]
-			private static extern int GetLastError();
-
         [DllImport("kernel32.dll", EntryPoint = "GetCurrentThreadId", ExactSpelling = true)]
         public static extern int GetCurrentWin32ThreadId();    
         
