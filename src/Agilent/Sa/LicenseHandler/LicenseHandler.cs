@@ -507,7 +507,7 @@ namespace Agilent.SA.LicenseHandler
         {
             if (!_physicalLicenseProviders.ContainsKey(provider.ProviderSource))
             {
-                _physicalLicenseProviders.Add(provider.ProviderSource, (IPhysicalLicenseProvider)provider);
+                _physicalLicenseProviders.Add(provider.ProviderSource, provider);
             }
         }
 
@@ -2116,7 +2116,7 @@ namespace Agilent.SA.LicenseHandler
 
         public void SubscribeToPhysicalLicense(PhysicalLicenseKey key, PhysicalLicenseChangeEventDelegate handler)
         {
-            IPhysicalLicense license = (IPhysicalLicense)_physicalFeatures[key];
+            IPhysicalLicense license = _physicalFeatures[key];
             if (license != null)
                 license.Changed += handler;
         }
@@ -2133,7 +2133,7 @@ namespace Agilent.SA.LicenseHandler
 
         public void UnSubscribeFromPhysicalLicense(PhysicalLicenseKey key, PhysicalLicenseChangeEventDelegate handler)
         {
-            IPhysicalLicense license = (IPhysicalLicense)_physicalFeatures[key];
+            IPhysicalLicense license = _physicalFeatures[key];
             if (license != null)
                 license.Changed -= handler;
         }

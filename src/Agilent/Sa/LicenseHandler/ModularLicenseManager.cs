@@ -37,7 +37,7 @@ namespace Agilent.SA.LicenseHandler
 
 		protected void DebugReportMessage(TraceLevel level, string msg)
 		{
-			if ((TraceLevel)ModularSAReporting.DebugSwitch.Level < level)
+			if (ModularSAReporting.DebugSwitch.Level < level)
 				return;
 			DebugReportMessage(msg);
 		}

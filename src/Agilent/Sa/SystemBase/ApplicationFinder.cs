@@ -718,7 +718,7 @@ namespace Agilent.Sa.SystemBase
                     {
                         if (!_sortedApplications.ContainsKey(iai.Order))
                         {
-                            _sortedApplications.Add(iai.Order, iai as IApplicationInfo);
+                            _sortedApplications.Add(iai.Order, iai);
                         }
 
                         max = Math.Max(max, iai.Order);

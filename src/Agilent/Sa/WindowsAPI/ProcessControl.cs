@@ -223,7 +223,7 @@ namespace Agilent.SA.WindowsAPI
 						{
 							// Access right 1 is PROCESS_TERMINATE, the only right TerminateProcess
 							// needs.
-							IntPtr ptrOpenProcess = OpenProcess(1, 0, (int)PE.th32ProcessID);
+							IntPtr ptrOpenProcess = OpenProcess(PROCESS_TERMINATE, 0, (int)PE.th32ProcessID);
 							if (ptrOpenProcess != IntPtr.Zero)
 							{
 								// Exit code 10 is reported to anything waiting on the process. The
