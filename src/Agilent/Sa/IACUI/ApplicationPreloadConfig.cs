@@ -519,11 +519,11 @@ namespace Agilent.SA.IACUI
             }
 
             //go thru all other apps, find the ones install now and was missing before
-            foreach (var scpciName in licensedApps.Keys)
+            foreach (var scpiName in licensedApps.Keys)
             {
                 // Licensed apps absent from the registry are appended and preloaded only while the
                 // estimate stays under the limit.
-                PickupApp(scpciName, orderedApps, preloadApps);
+                PickupApp(scpiName, orderedApps, preloadApps);
             }
             ReportMemoryStatus("All Apps in Registry", allAppsInRegistry, TraceLevel.Info);
             ReportMemoryStatus("Ordered App List", orderedApps, TraceLevel.Info);

@@ -105,8 +105,8 @@ namespace Agilent.SA.LicenseHandler
             {
                 try
                 {
-                    foreach (string cdfFiles in Directory.GetFiles(LicenseMetadataFile_DefaultAcclDirectory, LicenseMetadataFile_SearchPattern))
-                        licenseXmlFilesToTry.Add(Path.Combine(LicenseMetadataFile_DefaultAcclDirectory, cdfFiles));
+                    foreach (string acclFiles in Directory.GetFiles(LicenseMetadataFile_DefaultAcclDirectory, LicenseMetadataFile_SearchPattern))
+                        licenseXmlFilesToTry.Add(Path.Combine(LicenseMetadataFile_DefaultAcclDirectory, acclFiles));
                 }
                 catch (Exception e)
                 {
@@ -119,8 +119,8 @@ namespace Agilent.SA.LicenseHandler
             {
                 try
                 {
-                    foreach (string acclFiles in Directory.GetFiles(LicenseMetadataFile_DefaultCdfDirectory, LicenseMetadataFile_SearchPattern))
-                        licenseXmlFilesToTry.Add(Path.Combine(LicenseMetadataFile_DefaultCdfDirectory, acclFiles));
+                    foreach (string cdfFiles in Directory.GetFiles(LicenseMetadataFile_DefaultCdfDirectory, LicenseMetadataFile_SearchPattern))
+                        licenseXmlFilesToTry.Add(Path.Combine(LicenseMetadataFile_DefaultCdfDirectory, cdfFiles));
                 }
                 catch (Exception e)
                 {

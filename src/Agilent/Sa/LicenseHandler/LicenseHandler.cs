@@ -1247,9 +1247,9 @@ namespace Agilent.SA.LicenseHandler
             }
         }
 
-        private bool IsDerivedFromLogicalLicenseBase(Type type1)
+        private bool IsDerivedFromLogicalLicenseBase(Type type)
         {
-            string s = type1.BaseType.Name;
+            string s = type.BaseType.Name;
             if (string.IsNullOrWhiteSpace(s)) return false;
 
             if (s.Equals("LogicalLicenseBase")) return true;
@@ -1263,8 +1263,8 @@ namespace Agilent.SA.LicenseHandler
 
             if (s.Equals("HwLogicalLicenseWithTermination")) return true;
 
-            if (type1.BaseType.Namespace.StartsWith("Agilent.SA."))
-                return IsDerivedFromLogicalLicenseBase(type1.BaseType);
+            if (type.BaseType.Namespace.StartsWith("Agilent.SA."))
+                return IsDerivedFromLogicalLicenseBase(type.BaseType);
 
             return false;
         }

@@ -214,11 +214,11 @@ namespace Agilent.SA.LicenseHandler
 
                     // This double holds seconds since the base date, and AddSeconds below reads it
                     // as seconds.
-                    var daysSinceBaseStorageDate = BitConverter.ToDouble(optionsData, index);
+                    var secondsSinceBaseStorageDate = BitConverter.ToDouble(optionsData, index);
 
                     index += 8;
 
-                    baseDate = BaseStorageDate.AddSeconds(daysSinceBaseStorageDate);
+                    baseDate = BaseStorageDate.AddSeconds(secondsSinceBaseStorageDate);
 
                     var maxStorage = BitConverter.ToInt32(optionsData, index);
 

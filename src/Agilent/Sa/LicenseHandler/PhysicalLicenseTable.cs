@@ -278,8 +278,8 @@ namespace Agilent.SA.LicenseHandler
                     DoRemove(key);
                     // Merging runs from the old license into the new one, so definition data held
                     // only by the old license carries over. The new license is the one stored.
-                    bool result1 = license.MergeDefinition(existing);
-                    eventMsg = string.Format("Replaced{0} PhysicalLicense[{1}]: {2}", result1 ? " and updated" : "", key, license.StateSummary);
+                    bool merged = license.MergeDefinition(existing);
+                    eventMsg = string.Format("Replaced{0} PhysicalLicense[{1}]: {2}", merged ? " and updated" : "", key, license.StateSummary);
                 }
                 else
                 {

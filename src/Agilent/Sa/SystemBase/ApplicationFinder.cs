@@ -218,10 +218,10 @@ namespace Agilent.Sa.SystemBase
                         // Names such as "Foo.vshost.exe.config" leave "Foo.vshost" before the
                         // suffix and are skipped below by the dot test.
                         var index = filename.IndexOf(".exe.config");
-                        var tempString = filename.Substring(0, index);
+                        var baseName = filename.Substring(0, index);
 
                     //Only take the files whose name don't contain dot (app config file name)
-                    if (tempString.Contains(".")) continue;
+                    if (baseName.Contains(".")) continue;
 
                         AssemblySettings _cfg = new AssemblySettings(configFiles[j].FullName);
                         if (_cfg != null)
@@ -401,17 +401,17 @@ namespace Agilent.Sa.SystemBase
                     // A missing ScpiName reads as "", as it does for a built-in app.
                     appInfo.ScpiName = (str ?? "").ToUpper();
 
-					int int1;
+					int intValue;
 
-					RegHelper.TryGetSubKeyValue<int>(RegistryKeys.Applications, "ScpiID", names[i], out int1, searchWow64Apps);
-					appInfo.ApplicationID = int1;
+					RegHelper.TryGetSubKeyValue<int>(RegistryKeys.Applications, "ScpiID", names[i], out intValue, searchWow64Apps);
+					appInfo.ApplicationID = intValue;
 					// A ScpiID that is missing or zero is stored as -1.
 					if (appInfo.ApplicationID == 0)
 						appInfo.ApplicationID = -1;
 
 					appInfo.InstrumentControl = false;
-                    if (RegHelper.TryGetSubKeyValue<int>(RegistryKeys.Applications, "InstrumentControl", names[i], out int1, searchWow64Apps))
-                        if (int1 == 1)
+                    if (RegHelper.TryGetSubKeyValue<int>(RegistryKeys.Applications, "InstrumentControl", names[i], out intValue, searchWow64Apps))
+                        if (intValue == 1)
                         {
                             appInfo.InstrumentControl = true;
                             // when instrument control = 1, the application loaded is the generic external application...

@@ -104,9 +104,9 @@ namespace Agilent.Sa.SystemBase
                 InstrumentServiceProvider.RemoveKeyValue("InstrumentPort");
                 InstrumentServiceProvider.AddKeyValue("InstrumentPort", _instrumentPort);                    
             }
-			int numTasks = 0;
+			int attempts = 0;
 			bool success = false;
-			while(!success && numTasks++ < 5)
+			while(!success && attempts++ < 5)
 			{
 				try
 				{
@@ -127,7 +127,7 @@ namespace Agilent.Sa.SystemBase
 			}
 			if (!success)
 			{
-				MessageLogger.Instance.PublishData("Unable to Register Channel " + _instrumentPort.ToString() + " after " + (numTasks - 1) + " attempts", EventLogEntryType.Error);
+				MessageLogger.Instance.PublishData("Unable to Register Channel " + _instrumentPort.ToString() + " after " + (attempts - 1) + " attempts", EventLogEntryType.Error);
 			}
 		}
 

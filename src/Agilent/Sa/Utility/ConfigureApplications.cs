@@ -122,18 +122,18 @@ namespace Agilent.SA.Utility
             if (SingleApplication.AreAnyRunning("Agilent.SA.xSA.exe"))
             {
                 var msg = string.Format("An instance of {0} is running.", "Agilent.SA.xSA.exe");
-                string mm;
+                string advice;
                 switch (uiType)
                 {
                     case UiType.WPF:
-                        mm = "Close it and run ConfigureApplications again.";
+                        advice = "Close it and run ConfigureApplications again.";
                         break;
                     // UiType.WinForms case
                     default:
-                        mm = "Use [System] -> Power On -> Configure Applications menu instead.";
+                        advice = "Use [System] -> Power On -> Configure Applications menu instead.";
                         break;
                 }
-                MessageBox.Show(msg + Environment.NewLine + mm, "Configure Applications", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(msg + Environment.NewLine + advice, "Configure Applications", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 SingleApplication.ReleaseSingleInstance();
                 return;
             }
@@ -498,8 +498,7 @@ namespace Agilent.SA.Utility
         {
             get
             {
-                bool rtn = false;
-                return rtn;
+                return false;
             }
         }
 

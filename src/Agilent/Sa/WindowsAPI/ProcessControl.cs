@@ -348,10 +348,10 @@ namespace Agilent.SA.WindowsAPI
                             // Only the first match is read. True means the process was found, not
                             // that the values were read.
                             IntPtr minSize = IntPtr.Zero, maxSize = IntPtr.Zero;
-                            int bMemryFlush = GetProcessWorkingSetSize(ptrOpenProcess, ref minSize, ref maxSize);
+                            int bSizeResult = GetProcessWorkingSetSize(ptrOpenProcess, ref minSize, ref maxSize);
                             min = (int)minSize.ToInt64();
                             max = (int)maxSize.ToInt64();
-							if (bMemryFlush == 0)
+							if (bSizeResult == 0)
 							{
 								int ret = Marshal.GetLastWin32Error();
 								System.Console.WriteLine("Error: " + ret.ToString());
