@@ -36,7 +36,6 @@ namespace Agilent.Sa.SystemBase
 			///</summary>
 			public static void WaitUntilReady()
 			{
-				DateTime stChk1 = DateTime.Now;
 				if (m_debug.TraceVerbose)
 				{
 				}
@@ -135,7 +134,6 @@ namespace Agilent.Sa.SystemBase
 				}
 				if (m_debug.TraceInfo)
 				{	
-					TimeSpan stallChk1 = DateTime.Now - stChk1;
 				}
 			}
 
@@ -167,7 +165,6 @@ namespace Agilent.Sa.SystemBase
 						throw new RequiredServicesMissingException(errorInstCommonServiceNotFound);					
 					}
 
-					var start = DateTime.Now;
 					try
 					{
 						ProcessStartInfo procInfo = new ProcessStartInfo(instCommonServicesPath);
@@ -187,7 +184,6 @@ namespace Agilent.Sa.SystemBase
 					success = InstCommonServiceHelper.WaitForReady(timeoutInSec, errorReportLevel);
 					if (m_debug.TraceInfo)
 					{
-						var delta = DateTime.Now - start;
 					}
 					if (!success)
 					{

@@ -126,8 +126,6 @@ namespace Agilent.Sa.SystemBase
 				}
 				catch {} // ignore event log issues
 
-				string completeMsg = String.Format( "[{0}] {1}: {2}",
-					postInstError, codeSegment, msg );
 				Trace.WriteLine(log.ToString(), "[" + postInstError.ToString() + "]" );
 			}
 
